@@ -1,0 +1,4 @@
+struct Defines
+{
+    public const string ModuleName = "BUR";
+}

@@ -15,7 +15,7 @@ namespace Ixvera.Ctlrsvc.Bur
         protected override void Init()
         {
             Dus.Trace2("Init BurModule");
-            ((IBackupRestoreCore)new BackupRestoreCore()).IFinishRestoreBackupBeforeRestart("e:\\ixvera\\repro\\backupmanagement\\restoredata");
+            ((IBackupRestoreCore)new BackupRestoreCore()).IFinishRestoreBackupBeforeRestart("e:/ixvera/repro/backupmanagement/restoredata");
             base.ConfirmInit();
         }
 

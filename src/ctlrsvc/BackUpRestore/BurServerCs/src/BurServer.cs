@@ -23,12 +23,12 @@ namespace Ixvera.Ctlrsvc.Bur
             _mServerSessions = new List<BurServerSession>();
             try
             {
-                if (!Directory.Exists("e:\\ixvera\\repro\\backupmanagement"))
+                if (!Directory.Exists("e:/ixvera/repro/backupmanagement"))
                 {
                     Dus.Trace2("CreateDirectory: e:\\ixvera\\repro\\backupmanagement");
-                    Directory.CreateDirectory("e:\\ixvera\\repro\\backupmanagement");
+                    Directory.CreateDirectory("e:/ixvera/repro/backupmanagement");
                 }
-                var di = new DirectoryInfo("e:\\ixvera\\repro\\backupmanagement\\");
+                var di = new DirectoryInfo("e:/ixvera/repro/backupmanagement/");
                 var acl = di.GetAccessControl();
                 acl.SetAccessRuleProtection(true, true);
                 acl.RemoveAccessRule(new FileSystemAccessRule("Users", FileSystemRights.Write, AccessControlType.Allow));
@@ -82,6 +82,9 @@ namespace Ixvera.Ctlrsvc.Bur
 
         public void OnPri2Disconnect()
         {
+            _mCosClient.OnDisconnect();
+            _mSystemConfigClient.OnDisconnect();
+            _mPersistClient.OnDisconnect();
         }
 
         public void OnPri2Terminate()

@@ -8,12 +8,12 @@ namespace Ixvera.Ctlrsvc.Bur
 {
    public class BurBackupManagement : Ixvera.IFace.Bur2i.IBackupManagement
    {
-      private const string mTmpPropertiesDir = Paths.backupmanagement + "\\tmpProperties";
-      private const string mHansiPlastBackupFilePath = "e:\\hansiplast\\backup.zip";
+      private const string mTmpPropertiesDir = Paths.backupmanagement + "/tmpProperties";
+      private const string mHansiPlastBackupFilePath = "e:/hansiplast/backup.zip";
       private readonly BurServer _mBurServer;
       private readonly Ixvera.IFace.AO.IActiveObject _mActiveObject;
       private readonly string _mClientName;
-      private string mHansiPlastDoRestoreFilePath = BurHelper.GetOceroot() + "\\hansiplast\\restore\\backup.zip";
+      private string mHansiPlastDoRestoreFilePath = BurHelper.GetOceroot() + "/hansiplast/restore/backup.zip";
       
       private static bool mOnlyOnce = true;
       
@@ -151,10 +151,10 @@ namespace Ixvera.Ctlrsvc.Bur
       public Ixvera.IFace.Bur2i.CreateResult CreateFactoryDefault(string remark)
       {
          var ret = Ixvera.IFace.Bur2i.CreateResult.ISCREATE_OK;
-         if (System.IO.File.Exists(BurHelper.GetOceroot() + "\\bur\\factory\\factorySaveset2.zip") == false)
+         if (System.IO.File.Exists(BurHelper.GetOceroot() + "/bur/factory/factorySaveset2.zip") == false)
          {
             Dus.Trace2("");
-            var backupDestinationPath = BurHelper.GetOceroot() + "\\bur\\factory";
+            var backupDestinationPath = BurHelper.GetOceroot() + "/bur/factory";
             const bool confidentialInfo = true;
             ret = DoCreateBackup(backupDestinationPath, "factorySaveset2.zip", remark, confidentialInfo, BackupTypeForLog.factoryDefault);
             Dus.Trace2("CreateFactoryDefault result: " + ret);
@@ -175,7 +175,7 @@ namespace Ixvera.Ctlrsvc.Bur
       public void RestoreFactoryDefaults(Ixvera.IFace.Bur2i.IRestoreMonitor resultMonitor)
       {
          var requestedType = Ixvera.IFace.Bur2i.RestoreType.RestoreType_Normal;
-         var backupFilename = BurHelper.GetOceroot() + "\\bur\\factory\\factorySaveset2.zip";
+         var backupFilename = BurHelper.GetOceroot() + "/bur/factory/factorySaveset2.zip";
          Dus.Trace2("RestoreFactoryDefaults:  " + requestedType + " " + backupFilename + " " + _mClientName, Cat.DUS);
          ScheduleRestoreBackup(requestedType, backupFilename, BackupTypeForLog.factoryDefault, resultMonitor);
       }
@@ -342,7 +342,7 @@ namespace Ixvera.Ctlrsvc.Bur
          Dus.Trace2("ScheduleCreateRecoveryBackup: ");
          if (_mActiveObject.IsScheduled)
          {
-            var backupDestinationPath = BurHelper.GetOceroot() + "\\hansiplast";
+            var backupDestinationPath = BurHelper.GetOceroot() + "/hansiplast";
 
             Dus.Trace2("CreateBackupImpl: HansiRecoveryBackup limitedBackup: " + isLimitedSizeBackup.ToString());
             Ixvera.IFace.Bur2i.CreateResult result = new Ixvera.IFace.Bur2i.CreateResult();
@@ -367,7 +367,7 @@ namespace Ixvera.Ctlrsvc.Bur
                   try
                   {
                      Dus.Trace2("save HansiRecoveryBackup to: " + Paths.hansiplast + "\\backup.zip");
-                     System.IO.File.Copy(BurHelper.GetOceroot() + "\\hansiplast\\backup.zip", mHansiPlastBackupFilePath, true);
+                     System.IO.File.Copy(BurHelper.GetOceroot() + "/hansiplast/backup.zip", mHansiPlastBackupFilePath, true);
                   }
                   catch (Exception e)
                   {
@@ -377,11 +377,11 @@ namespace Ixvera.Ctlrsvc.Bur
                }
                else
                {
-                  var targetzip = Paths.hansiplast + "\\beagle.zip";
+                  var targetzip = Paths.hansiplast + "/beagle.zip";
                   try
                   {
                      Dus.Trace2("save BeagleTempBackup to: " + targetzip);
-                     System.IO.File.Copy(BurHelper.GetOceroot() + "\\hansiplast\\beagle.zip", targetzip, true);
+                     System.IO.File.Copy(BurHelper.GetOceroot() + "/hansiplast/beagle.zip", targetzip, true);
                   }
                   catch (Exception e)
                   {
@@ -550,7 +550,7 @@ namespace Ixvera.Ctlrsvc.Bur
          var systemVersionNumber = srcPersistClient.GetSystemMarkNumber();
          IBackupRestoreCore burCore = new BackupRestoreCore();
          var restorableResult = burCore.IBackupRestorable(backupFilename, requestedType, systemMarkNumber,systemVersionNumber, familyType,
-           serialNumber, hostName, Paths.backupmanagement + "\\tmpRestorable");
+           serialNumber, hostName, Paths.backupmanagement + "/tmpRestorable");
 
          return restorableResult;
       }
@@ -574,14 +574,14 @@ namespace Ixvera.Ctlrsvc.Bur
          var burPersistClient = _mBurServer.GetPersistClient();
          var accountingLogDirectory = burPersistClient.GetAccountingLogDirectory();
 
-         var backupOfConfigXml = BurHelper.GetOceroot() + "\\bin\\" + BurHelper.GetCopyOfConfigXmlName();
+         var backupOfConfigXml = BurHelper.GetOceroot() + "/bin/" + BurHelper.GetCopyOfConfigXmlName();
          BurHelper.FileDelete(backupOfConfigXml);
          burPersistClient.CreateBackupFile(backupOfConfigXml);
 
          IBackupRestoreCore burRestoreCore = new BackupRestoreCore();
 
          var systemMarkNumber = burPersistClient.GetSystemMarkNumber();
-         var restoreResult = burRestoreCore.IPrepareRestoreBackup(Paths.backupmanagement + "\\restoredata",
+         var restoreResult = burRestoreCore.IPrepareRestoreBackup(Paths.backupmanagement + "/restoredata",
                                                                   backupFilename, requestedType,
                                                                   accountingLogDirectory, systemMarkNumber);
 
@@ -595,7 +595,7 @@ namespace Ixvera.Ctlrsvc.Bur
 
             if (requestedType != Ixvera.IFace.Bur2i.RestoreType.RestoreType_Clone)
             {
-               var restoreConfigFilePath = Paths.backupmanagement + "\\restoredata\\" + BurHelper.GetConfigXmlName();
+               var restoreConfigFilePath = Paths.backupmanagement + "/restoredata/" + BurHelper.GetConfigXmlName();
                var attributeFound = false;
                var currentHostName = burPersistClient.GetHostName();
                var backupHostName = BurHelper.GetAttributeFromXmlFile(restoreConfigFilePath, "ATTR_PRINTER_NAME",
@@ -671,11 +671,11 @@ namespace Ixvera.Ctlrsvc.Bur
          var hostname = persistClient.GetHostName();
          var systemMarkNumber = persistClient.GetRemVersionNumber();
          var systemVersionNumber = persistClient.GetSystemMarkNumber();
-         BurHelper.CleanDirectory(Paths.backupmanagement + "\\backupdata");
+         BurHelper.CleanDirectory(Paths.backupmanagement + "/backupdata");
 
-         var srcConfigFilename = Paths.backupmanagement + "\\backupdata\\" + BurHelper.GetConfigXmlName();
+         var srcConfigFilename = Paths.backupmanagement + "/backupdata/" + BurHelper.GetConfigXmlName();
          persistClient.CreateBackupFile(srcConfigFilename);
-         var strippedSrcConfigFilename = Paths.backupmanagement + "\\backupdata\\" + BurHelper.GetConfigXmlNameInBackup();
+         var strippedSrcConfigFilename = Paths.backupmanagement + "/backupdata/" + BurHelper.GetConfigXmlNameInBackup();
 
          StripConfigFile(strippedSrcConfigFilename, srcConfigFilename, hasConfidentialInfoInBackup , isLimitedSizeBackup);
          BurHelper.FileDelete(srcConfigFilename);
@@ -686,7 +686,7 @@ namespace Ixvera.Ctlrsvc.Bur
 
          IBackupRestoreCore burCore = new BackupRestoreCore();
          var result = burCore.ICreateBackup(backupDestinationPath, backupName, isLimitedSizeBackup, hasConfidentialInfoInBackup,
-            Paths.backupmanagement + "\\backupdata",
+            Paths.backupmanagement + "/backupdata",
             accountingLogDirectory, hostname, identificationSet, systemVersionNumber, systemMarkNumber);
 
          if (result == Ixvera.IFace.Bur2i.CreateResult.ISCREATE_OK)
@@ -768,8 +768,8 @@ namespace Ixvera.Ctlrsvc.Bur
                try
                {
                   Dus.Trace2("cleanup: " + Paths.backupmanagement + "\\tmpImport");
-                  BurHelper.CleanDirectory(Paths.backupmanagement + "\\tmpImport");
-                  var backupfilename = Paths.backupmanagement + "\\tmpImport\\" + fileName;
+                  BurHelper.CleanDirectory(Paths.backupmanagement + "/tmpImport");
+                  var backupfilename = Paths.backupmanagement + "/tmpImport/" + fileName;
                   Dus.Trace2("copy: " + importFilePath + " to " + backupfilename);
                   File.Copy(importFilePath, backupfilename, true);
 
@@ -793,12 +793,12 @@ namespace Ixvera.Ctlrsvc.Bur
                      }
                      else
                      {
-                        importName = Paths.backupmanagement + "\\Import_" + fileName;
+                        importName = Paths.backupmanagement + "/Import_" + fileName;
                         var counter = 1;
                         var fileExistsTest = importName;
                         while (File.Exists(fileExistsTest) && counter < 15)
                         {
-                           fileExistsTest = Path.GetDirectoryName(importName) + "\\" +
+                           fileExistsTest = Path.GetDirectoryName(importName) + "/" +
                                             Path.GetFileNameWithoutExtension(importName) + (counter++) + ".zip";
                            Dus.Trace2("fileExistsTest");
                         }
@@ -912,9 +912,9 @@ namespace Ixvera.Ctlrsvc.Bur
 
       private void StripConfigFile(string strippedBackupFilename, string srcConfigFilename, bool hasConfidentialInfoInBackup ,  bool isLimitedSizeBackup=false)
       {
-         var strippingCommand = "c:\\ixvera\\repro\\bin\\x64\\libxslt.xsltproc.exe";
+         var strippingCommand = "c:/ixvera/repro/bin/x64/libxslt.xsltproc.exe";
          strippingCommand = strippingCommand + " -o " + strippedBackupFilename;
-         strippingCommand = strippingCommand + " " + BurHelper.GetBurScriptPath() + "\\";
+         strippingCommand = strippingCommand + " " + BurHelper.GetBurScriptPath() + "/";
          if (isLimitedSizeBackup)
          {
             strippingCommand += "backup.xslt";
@@ -928,7 +928,7 @@ namespace Ixvera.Ctlrsvc.Bur
             strippingCommand += "stripBackupConfidential.xslt";
          }
          strippingCommand = strippingCommand + " " + srcConfigFilename;
-         strippingCommand = strippingCommand + " > " + BurHelper.GetLogPath() + "\\backuplog2.trc 2>&1";
+         strippingCommand = strippingCommand + " > " + BurHelper.GetLogPath() + "/backuplog2.trc 2>&1";
          Dus.Trace2("Backup cmd: " + strippingCommand);
 
          var retXSLT = BurHelper.ExecuteCommandLine(strippingCommand);

@@ -1,0 +1,5 @@
+struct Paths
+{
+    public const string backupmanagement = "e:/ixvera/repro/backupmanagement";
+    public const string hansiplast = "e:/hansiplast";
+}

@@ -9,7 +9,7 @@ namespace Ixvera.Ctlrsvc.Bur.Host
 {
     public static class BurHost
     {
-        public const string XsltprocLink = "c:/ixvera/repro/bin/x64/libxslt.xsltproc.exe";
+        private const string XsltprocLink = "c:/ixvera/repro/bin/x64/libxslt.xsltproc.exe";
 
         public static BurModule Setup(string rootFolder)
         {

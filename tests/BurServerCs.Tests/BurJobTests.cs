@@ -181,6 +181,12 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
             Assert.Equal(RestoreResult.IS_RESTORE_OK, Call(a => _mBur.RestoreBackup(RestoreType.RestoreType_Normal, backup, a))[1]);
             Assert.Equal(("printer-a", "Europe/Amsterdam"), (cos.HostName, cos.TimeZone));
             Assert.Equal(RestoreResult.IS_RESTORE_BACKUP_NOT_FOUND, Call(a => _mBur.RestoreBackup(RestoreType.RestoreType_Normal, "none.zip", a))[1]);
+            // a backup without Backup.xml is refused and leaves the prepared restore as it is
+            using (var zip = ZipFile.Open(backup, ZipArchiveMode.Update))
+            {
+                zip.GetEntry("Backup.xml").Delete();
+            }
+            Assert.Equal(RestoreResult.IS_RESTORE_INVALID_BACKUP, Call(a => _mBur.RestoreBackup(RestoreType.RestoreType_Normal, backup, a))[1]);
 
             Restart();
             Assert.Equal("printer-a", Persist(160).GetStringAttribute(215));
@@ -249,7 +255,9 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         {
             Assert.Equal(CreateResult.ISCREATE_OK, Call(a => _mBur.CreateRecoveryBackup(false, a))[2]);
             Assert.Contains("ATTR_ADMIN_PASSWORD", EntryText("e:/hansiplast/backup.zip", "Backup.xml"));
-            Assert.Equal(CreateResult.ISCREATE_OK, Call(a => _mBur.CreateRecoveryBackup(true, a))[2]);
+            var limited = Call(a => _mBur.CreateRecoveryBackup(true, a));
+            Assert.Equal(CreateResult.ISCREATE_OK, limited[2]);
+            Assert.Equal("e:/hansiplast/beagle.zip", limited[0]);
             Assert.DoesNotContain("ATTR_ADMIN_PASSWORD", EntryText("e:/hansiplast/beagle.zip", "Backup.xml"));
         }
 

@@ -142,11 +142,16 @@ namespace Ixvera.Ctlrsvc.Bur
             {
                 return result;
             }
-            BurHelper.CleanDirectory(restoreDir);
             using (var zip = ZipFile.OpenRead(backupFilename))
             {
+                var configEntry = zip.GetEntry(BurHelper.GetConfigXmlNameInBackup());
+                if (configEntry == null)
+                {
+                    return RestoreResult.IS_RESTORE_INVALID_BACKUP;
+                }
+                BurHelper.CleanDirectory(restoreDir);
                 XDocument config;
-                using (var stream = zip.GetEntry(BurHelper.GetConfigXmlNameInBackup()).Open())
+                using (var stream = configEntry.Open())
                 {
                     config = XDocument.Load(stream);
                 }

@@ -17,6 +17,7 @@ namespace Ixvera.Ctlrsvc.Bur
         private IResource _mResourcePrintEngine;
 
         private readonly AutoResetEvent _mBackupCreatedEvent;
+        private bool _mBackupCreatedSuccess;
 
         public BurPersistClient()
         {
@@ -136,13 +137,14 @@ namespace Ixvera.Ctlrsvc.Bur
             return resAccountingSettings.GetStringAttribute(251);
         }
 
-        public void CreateBackupFile(string filename)
+        public bool CreateBackupFile(string filename)
         {
             Dus.Trace2("createBackupFile: " + filename);
             _mPersistServerSession.CreateBackupFile(filename, this);
             Dus.Trace2("Before  WaitOne");
             _mBackupCreatedEvent.WaitOne();
             Dus.Trace2("WaitOne seen");
+            return _mBackupCreatedSuccess;
         }
 
         public void ForcedFlush()
@@ -178,6 +180,7 @@ namespace Ixvera.Ctlrsvc.Bur
         void IServerOperationMonitor.BackupCreated(bool success)
         {
             Dus.Trace2("BackupCreated: " + success);
+            _mBackupCreatedSuccess = success;
             _mBackupCreatedEvent.Set();
         }
     }

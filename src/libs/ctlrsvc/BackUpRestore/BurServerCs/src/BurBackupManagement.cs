@@ -391,7 +391,7 @@ namespace Ixvera.Ctlrsvc.Bur
                }
 
             }
-            resultMonitor.BackupCreated(mHansiPlastBackupFilePath, "HansiRecoveryBackup", result);
+            resultMonitor.BackupCreated(isLimitedSizeBackup ? Paths.hansiplast + "/beagle.zip" : mHansiPlastBackupFilePath, "HansiRecoveryBackup", result);
             Dus.Trace2("ScheduleCreateRecoveryBackup ready ");
             return;
          }
@@ -479,11 +479,19 @@ namespace Ixvera.Ctlrsvc.Bur
          Dus.Trace2("ScheduleDeleteInternalBackup: ");
          if (_mActiveObject.IsScheduled)
          {
-            const bool deletionSuccessful = true;
+            var deletionSuccessful = true;
             if (File.Exists(backupFilename))
             {
-               File.Delete(backupFilename);
-               Dus.Trace2(backupFilename + ": Deleted");
+               try
+               {
+                  File.Delete(backupFilename);
+                  Dus.Trace2(backupFilename + ": Deleted");
+               }
+               catch (Exception e)
+               {
+                  Dus.Trace2("Exception: " + e);
+                  deletionSuccessful = false;
+               }
             }
             resultMonitor.BackupDeleted(backupFilename, deletionSuccessful);
             return;
@@ -674,7 +682,7 @@ namespace Ixvera.Ctlrsvc.Bur
          BurHelper.CleanDirectory(Paths.backupmanagement + "/backupdata");
 
          var srcConfigFilename = Paths.backupmanagement + "/backupdata/" + BurHelper.GetConfigXmlName();
-         persistClient.CreateBackupFile(srcConfigFilename);
+         var configWritten = persistClient.CreateBackupFile(srcConfigFilename);
          var strippedSrcConfigFilename = Paths.backupmanagement + "/backupdata/" + BurHelper.GetConfigXmlNameInBackup();
 
          StripConfigFile(strippedSrcConfigFilename, srcConfigFilename, hasConfidentialInfoInBackup , isLimitedSizeBackup);
@@ -685,7 +693,8 @@ namespace Ixvera.Ctlrsvc.Bur
                                              hasConfidentialInfoInBackup);
 
          IBackupRestoreCore burCore = new BackupRestoreCore();
-         var result = burCore.ICreateBackup(backupDestinationPath, backupName, isLimitedSizeBackup, hasConfidentialInfoInBackup,
+         var result = !configWritten ? Ixvera.IFace.Bur2i.CreateResult.ISCREATE_FAILED :
+            burCore.ICreateBackup(backupDestinationPath, backupName, isLimitedSizeBackup, hasConfidentialInfoInBackup,
             Paths.backupmanagement + "/backupdata",
             accountingLogDirectory, hostname, identificationSet, systemVersionNumber, systemMarkNumber);
 

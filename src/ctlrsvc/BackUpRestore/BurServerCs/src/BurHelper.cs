@@ -71,7 +71,7 @@ namespace Ixvera.Ctlrsvc.Bur
             }
         }
 
-        public static string XsltErrroToStr(int xsltError)
+        public static string XsltErrorToStr(int xsltError)
         {
             switch (xsltError)
             {

@@ -181,7 +181,7 @@ namespace Ixvera.Ctlrsvc.Bur
       }
       
 
-            #region local mehtods
+            #region local methods
 
       private void SetLastBackupEpochTime()
       {
@@ -944,7 +944,7 @@ namespace Ixvera.Ctlrsvc.Bur
          
          if (retXSLT != 0)
          {
-            Dus.Trace2("system is returning xslt err: " + retXSLT + " : " + BurHelper.XsltErrroToStr(retXSLT));
+            Dus.Trace2("system is returning xslt err: " + retXSLT + " : " + BurHelper.XsltErrorToStr(retXSLT));
             Dus.Fatal("Error while performing backup script. See backuplog for details. system_ret = " + retXSLT, Dus.SDSCat.BUR);
          }
          if (!System.IO.File.Exists(strippedBackupFilename))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Ixvera.IFace.Bur2i;
@@ -14,9 +15,9 @@ namespace Ixvera.Ctlrsvc.Bur
     {
         CreateResult ICreateBackup(string backupDestinationPath, string backupName, bool isLimitedSizeBackup,
                                    bool hasConfidentialInfoInBackup, string backupDataPath, string accountingLogDirectory,
-                                   string hostname, IdentificationSet identificationSet, int systemVersionNumber, int systemMarkNumber);
+                                   string hostname, IdentificationSet identificationSet, int systemMarkNumber, int remVersionNumber);
         PropertiesResult IGetBackupProperties(string backupLocation, string tmpDir, List<IdentificationSet> identificationSetList);
-        RestoreResult IBackupRestorable(string backupFilename, RestoreType requestedType, int systemMarkNumber, int systemVersionNumber,
+        RestoreResult IBackupRestorable(string backupFilename, RestoreType requestedType, int remVersionNumber, int systemMarkNumber,
                                         string familyType, string serialNumber, string hostName, string tmpDir);
         RestoreResult IPrepareRestoreBackup(string restoreDir, string backupFilename, RestoreType requestedType,
                                             string accountingLogDirectory, int systemMarkNumber);
@@ -33,13 +34,15 @@ namespace Ixvera.Ctlrsvc.Bur
         private class Identification
         {
             public IdentificationSet Set { get; set; }
-            public int SystemVersionNumber { get; set; }
+            [JsonPropertyName("SystemVersionNumber")]
             public int SystemMarkNumber { get; set; }
+            [JsonPropertyName("SystemMarkNumber")]
+            public int RemVersionNumber { get; set; }
         }
 
         CreateResult IBackupRestoreCore.ICreateBackup(string backupDestinationPath, string backupName, bool isLimitedSizeBackup,
                                                       bool hasConfidentialInfoInBackup, string backupDataPath, string accountingLogDirectory,
-                                                      string hostname, IdentificationSet identificationSet, int systemVersionNumber, int systemMarkNumber)
+                                                      string hostname, IdentificationSet identificationSet, int systemMarkNumber, int remVersionNumber)
         {
             try
             {
@@ -66,7 +69,7 @@ namespace Ixvera.Ctlrsvc.Bur
                     }
                     var identification = new Identification
                     {
-                        Set = identificationSet, SystemVersionNumber = systemVersionNumber, SystemMarkNumber = systemMarkNumber
+                        Set = identificationSet, SystemMarkNumber = systemMarkNumber, RemVersionNumber = remVersionNumber
                     };
                     using (var stream = zip.CreateEntry(IdentificationEntry).Open())
                     {
@@ -111,7 +114,7 @@ namespace Ixvera.Ctlrsvc.Bur
             return PropertiesResult.BUP_PROPERTIES_OK;
         }
 
-        RestoreResult IBackupRestoreCore.IBackupRestorable(string backupFilename, RestoreType requestedType, int systemMarkNumber, int systemVersionNumber,
+        RestoreResult IBackupRestoreCore.IBackupRestorable(string backupFilename, RestoreType requestedType, int remVersionNumber, int systemMarkNumber,
                                                            string familyType, string serialNumber, string hostName, string tmpDir)
         {
             var result = ReadBackup(backupFilename, out var identification);
@@ -123,7 +126,7 @@ namespace Ixvera.Ctlrsvc.Bur
             {
                 return RestoreResult.IS_RESTORE_OTHER_FAMILY_TYPE;
             }
-            if (identification.SystemVersionNumber > systemVersionNumber || identification.SystemMarkNumber > systemMarkNumber)
+            if (identification.SystemMarkNumber > systemMarkNumber || identification.RemVersionNumber > remVersionNumber)
             {
                 return RestoreResult.IS_RESTORE_NEWER_VERSION;
             }

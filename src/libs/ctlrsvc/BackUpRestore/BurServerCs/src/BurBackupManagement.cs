@@ -554,10 +554,10 @@ namespace Ixvera.Ctlrsvc.Bur
          var familyType = srcPersistClient.GetFamilyType();
          var serialNumber = srcSystemConfig.GetSerialNumber();
          var hostName = srcPersistClient.GetHostName();
-         var systemMarkNumber = srcPersistClient.GetRemVersionNumber();
-         var systemVersionNumber = srcPersistClient.GetSystemMarkNumber();
+         var remVersionNumber = srcPersistClient.GetRemVersionNumber();
+         var systemMarkNumber = srcPersistClient.GetSystemMarkNumber();
          IBackupRestoreCore burCore = new BackupRestoreCore();
-         var restorableResult = burCore.IBackupRestorable(backupFilename, requestedType, systemMarkNumber,systemVersionNumber, familyType,
+         var restorableResult = burCore.IBackupRestorable(backupFilename, requestedType, remVersionNumber,systemMarkNumber, familyType,
            serialNumber, hostName, Paths.backupmanagement + "/tmpRestorable");
 
          return restorableResult;
@@ -677,8 +677,8 @@ namespace Ixvera.Ctlrsvc.Bur
          var persistClient = _mBurServer.GetPersistClient();
          var accountingLogDirectory = persistClient.GetAccountingLogDirectory();
          var hostname = persistClient.GetHostName();
-         var systemMarkNumber = persistClient.GetRemVersionNumber();
-         var systemVersionNumber = persistClient.GetSystemMarkNumber();
+         var remVersionNumber = persistClient.GetRemVersionNumber();
+         var systemMarkNumber = persistClient.GetSystemMarkNumber();
          BurHelper.CleanDirectory(Paths.backupmanagement + "/backupdata");
 
          var srcConfigFilename = Paths.backupmanagement + "/backupdata/" + BurHelper.GetConfigXmlName();
@@ -696,7 +696,7 @@ namespace Ixvera.Ctlrsvc.Bur
          var result = !configWritten ? Ixvera.IFace.Bur2i.CreateResult.ISCREATE_FAILED :
             burCore.ICreateBackup(backupDestinationPath, backupName, isLimitedSizeBackup, hasConfidentialInfoInBackup,
             Paths.backupmanagement + "/backupdata",
-            accountingLogDirectory, hostname, identificationSet, systemVersionNumber, systemMarkNumber);
+            accountingLogDirectory, hostname, identificationSet, systemMarkNumber, remVersionNumber);
 
          if (result == Ixvera.IFace.Bur2i.CreateResult.ISCREATE_OK)
          {

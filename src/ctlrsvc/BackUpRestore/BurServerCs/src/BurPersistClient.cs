@@ -156,10 +156,10 @@ namespace Ixvera.Ctlrsvc.Bur
         {
             Dus.Trace2("IsHansiplastEnabled ");
             bool result;
-            IResource restSystemConfig =
+            IResource resSystemConfig =
                 _mPersistServerSession.GetResourceByPath("RES_CTLRSVC_SETTINGS/RES_SYSTEMCONFIG", out bool found);
             Dus.Assert(found, "RES_SYSTEMCONFIG not found");
-            result = restSystemConfig.GetBooleanAttribute(687);
+            result = resSystemConfig.GetBooleanAttribute(687);
             Dus.Trace2("IsHansiplastEnabled: " + result);
             return result;
         }

@@ -345,7 +345,7 @@ namespace Ixvera.Ctlrsvc.Bur
             var backupDestinationPath = BurHelper.GetOceroot() + "/hansiplast";
 
             Dus.Trace2("CreateBackupImpl: HansiRecoveryBackup limitedBackup: " + isLimitedSizeBackup.ToString());
-            Ixvera.IFace.Bur2i.CreateResult result = new Ixvera.IFace.Bur2i.CreateResult();
+            Ixvera.IFace.Bur2i.CreateResult result;
             if (isLimitedSizeBackup)
             {
                const bool confidentialInfo = false;
@@ -864,9 +864,7 @@ namespace Ixvera.Ctlrsvc.Bur
             )
          {
             Dus.Trace2("Backups are equal: ");
-            {
-               equal = true;
-            }
+            equal = true;
          }
          return equal;
       }
@@ -985,7 +983,6 @@ namespace Ixvera.Ctlrsvc.Bur
 
       private bool IsNewerTimestamp(Ixvera.IFace.Datetime.DateTime timeStamp1 , Ixvera.IFace.Datetime.DateTime timeStamp2)
       {
-         var result = false;
          if (timeStamp1.Year > timeStamp2.Year)
          {
             return true;
@@ -1034,7 +1031,7 @@ namespace Ixvera.Ctlrsvc.Bur
          {
             return false;
          }
-         return result;
+         return false;
       }
 
       #endregion

@@ -60,7 +60,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job01_StartTakesLastBackupDateFromNewestBackupOfThisHost()
+        public void StartTakesLastBackupDateFromNewestBackupOfThisHost()
         {
             var backup = CreateBackup("r1");
             Persist(20).SetStringAttribute(1258, "");
@@ -76,7 +76,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job02_ClientSessionRegistersAndUnregisters()
+        public void ClientSessionRegistersAndUnregisters()
         {
             var session = BurServerConnector.Connect().RegisterClient("second");
             Assert.Equal(0, session.RegisterBackupManagement().GetBackupCount());
@@ -84,7 +84,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job03_CreateBackupWritesZipWithoutConfidentialInfo()
+        public void CreateBackupWritesZipWithoutConfidentialInfo()
         {
             var answer = Call(a => _mBur.CreateBackup("r1", ConfidentialInfo.NoInfo, a));
             Assert.Equal(CreateResult.ISCREATE_OK, answer[2]);
@@ -95,7 +95,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job04_GetBackupCountCountsManagementBackups()
+        public void GetBackupCountCountsManagementBackups()
         {
             Assert.Equal(0, _mBur.GetBackupCount());
             CreateBackup("r1");
@@ -103,7 +103,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job05_GetBackupListListsBackupsWithTheirIdentification()
+        public void GetBackupListListsBackupsWithTheirIdentification()
         {
             CreateBackup("r1");
             var backup = List().Single();
@@ -115,7 +115,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job06_GetBackupPropertiesReadsFolderOrFile()
+        public void GetBackupPropertiesReadsFolderOrFile()
         {
             var backup = CreateBackup("r1");
             File.WriteAllText("text.zip", "no backup");
@@ -133,7 +133,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         [InlineData(ConfidentialInfo.NoInfo, false)]
         [InlineData(ConfidentialInfo.AllowedInfo, false)]
         [InlineData(ConfidentialInfo.WithInfo, true)]
-        public void Job07_CreateIntermediateBackupKeepsConfidentialInfoOnlyWhenAsked(ConfidentialInfo info, bool kept)
+        public void CreateIntermediateBackupKeepsConfidentialInfoOnlyWhenAsked(ConfidentialInfo info, bool kept)
         {
             Directory.CreateDirectory("e:/ixvera/accounting");
             File.WriteAllText("e:/ixvera/accounting/jobs.log", "job 1");
@@ -146,7 +146,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job08_BackupRestorableChecksBackupFamilyVersionAndSystem()
+        public void BackupRestorableChecksBackupFamilyVersionAndSystem()
         {
             var backup = CreateBackup("r1").BackupFilename;
             File.WriteAllText("text.zip", "no backup");
@@ -169,7 +169,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job09_RestoreBackupPreparesDataSetsCosAndReplacesStoreAtNextStart()
+        public void RestoreBackupPreparesDataSetsCosAndReplacesStoreAtNextStart()
         {
             var backup = CreateBackup("r1").BackupFilename;
             var cos = (CosServer)CosConnector.Connect();
@@ -195,7 +195,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job10_DeleteInternalBackupRemovesTheBackup()
+        public void DeleteInternalBackupRemovesTheBackup()
         {
             var backup = CreateBackup("r1").BackupFilename;
             Assert.Equal(true, Call(a => _mBur.DeleteInternalBackup(backup, a))[1]);
@@ -203,7 +203,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job11_ImportBackupAddsOnlyNewValidBackups()
+        public void ImportBackupAddsOnlyNewValidBackups()
         {
             var backup = (string)Call(a => _mBur.CreateIntermediateBackup("r1", ConfidentialInfo.NoInfo, a))[0];
             File.WriteAllText("text.zip", "no backup");
@@ -217,7 +217,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job12_ExportBackupCopiesTheBackupToANewFile()
+        public void ExportBackupCopiesTheBackupToANewFile()
         {
             var backup = CreateBackup("r1").BackupFilename;
             Assert.Equal(ExportResult.EXPORT_OK, Call(a => _mBur.ExportBackup(backup, "e:/export.zip", a))[2]);
@@ -228,7 +228,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job13_GetLastBackupDateIsSetByCreateBackup()
+        public void GetLastBackupDateIsSetByCreateBackup()
         {
             _mBur.GetLastBackupDate(out bool known);
             Assert.False(known);
@@ -240,7 +240,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job14_ConfidentialInfoAllowedIsKeptInThePersistStore()
+        public void ConfidentialInfoAllowedIsKeptInThePersistStore()
         {
             Assert.False(_mBur.GetConfidentialInfoAllowed());
             _mBur.SetConfidentialInfoAllowed(true);
@@ -251,7 +251,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job15_CreateRecoveryBackupWritesFullAndLimitedBackups()
+        public void CreateRecoveryBackupWritesFullAndLimitedBackups()
         {
             Assert.Equal(CreateResult.ISCREATE_OK, Call(a => _mBur.CreateRecoveryBackup(false, a))[2]);
             Assert.Contains("ATTR_ADMIN_PASSWORD", EntryText("e:/hansiplast/backup.zip", "Backup.xml"));
@@ -262,7 +262,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job16_RequestRecoveryRestoreNeedsARecoveryBackup()
+        public void RequestRecoveryRestoreNeedsARecoveryBackup()
         {
             _mBur.RequestRecoveryRestore();
             List();
@@ -274,7 +274,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job17_RestoreRecoveryBackupRestoresAndEndsTheRequest()
+        public void RestoreRecoveryBackupRestoresAndEndsTheRequest()
         {
             Call(a => _mBur.CreateRecoveryBackup(false, a));
             _mBur.RequestRecoveryRestore();
@@ -284,7 +284,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job18_CreateFactoryDefaultsMakesTheFactoryBackupOnce()
+        public void CreateFactoryDefaultsMakesTheFactoryBackupOnce()
         {
             const string factoryBackup = "c:/ixvera/repro/bur/factory/factorySaveset2.zip";
             Assert.Equal(CreateResult.ISCREATE_OK, Call(a => _mBur.CreateFactoryDefaults(a))[2]);
@@ -294,7 +294,7 @@ namespace Ixvera.Ctlrsvc.Bur.Tests
         }
 
         [Fact]
-        public void Job19_RestoreFactoryDefaultsRestoresTheFactoryBackup()
+        public void RestoreFactoryDefaultsRestoresTheFactoryBackup()
         {
             Assert.Equal(RestoreResult.IS_RESTORE_BACKUP_NOT_FOUND, Call(a => _mBur.RestoreFactoryDefaults(a))[1]);
             Call(a => _mBur.CreateFactoryDefaults(a));
